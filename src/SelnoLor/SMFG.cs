@@ -844,7 +844,7 @@ namespace SelnoLor
                                 rt = (RETURN_CODE)((byteCommand49[1] << 8) + (byteCommand49[2]));
                             }
                         }
-                        strResponse = strResponse + "ERROR: device_sendDataCommand Master Reset " + String.Format("(%02X)", (ushort)rt) + " " + errorCode.getErrorString(rt) + "\r\n";
+                        strResponse = strResponse + "ERROR: device_sendDataCommand Master Reset " + String.Format("({0:X2})", (ushort)rt) + " " + errorCode.getErrorString(rt) + "\r\n";
 
                         return rt;
                     }
@@ -857,7 +857,7 @@ namespace SelnoLor
                                 rt = (RETURN_CODE)((byteCommand49[1] << 8) + (byteCommand49[2]));
                             }
                         }
-                        strResponse = strResponse + "ERROR : device_sendDataCommand Master Reset " + String.Format("(%02X)", (ushort)rt) + " " + errorCode.getErrorString(rt) + "\r\n";
+                        strResponse = strResponse + "ERROR : device_sendDataCommand Master Reset " + String.Format("({0:X2})", (ushort)rt) + " " + errorCode.getErrorString(rt) + "\r\n";
 
                         return (RETURN_CODE)RETURN_CODE.FAIL_RC;
                     }
@@ -939,7 +939,7 @@ namespace SelnoLor
                                 rt = (RETURN_CODE)((byteCommand49[1] << 8) + (byteCommand49[2]));
                             }
                         }
-                        strResponse = strResponse + "ERROR: device_sendDataCommand Master Reset " + String.Format("(%02X)", (ushort)rt) + " " + errorCode.getErrorString(rt) + "\r\n";
+                        strResponse = strResponse + "ERROR: device_sendDataCommand Master Reset " + String.Format("({0:X2})", (ushort)rt) + " " + errorCode.getErrorString(rt) + "\r\n";
 
                         return rt;
                     }
@@ -952,7 +952,7 @@ namespace SelnoLor
                                 rt = (RETURN_CODE)((byteCommand49[1] << 8) + (byteCommand49[2]));
                             }
                         }
-                        strResponse = strResponse + "ERROR: device_sendDataCommand Master Reset " + String.Format("(%02X)", (ushort)rt) + " " + errorCode.getErrorString(rt) + "\r\n";
+                        strResponse = strResponse + "ERROR: device_sendDataCommand Master Reset " + String.Format("({0:X2})", (ushort)rt) + " " + errorCode.getErrorString(rt) + "\r\n";
 
                         return (RETURN_CODE)RETURN_CODE.FAIL_RC;
                     }
@@ -963,11 +963,11 @@ namespace SelnoLor
             return rt;
         }
         /// <summary>
-        /// Sets the reader clock through the nonce path; it runs on VP5350 only.
+        /// Sets the reader clock through the nonce path; VP5350 is refused, as the nonce path does.
         /// </summary>
         public static RETURN_CODE SetUTCNonce(string serialnum, string fileContent, ref string dataTosign, ref string signdata, ref string strResponse)
         {
-            if (IDT_Device.getProtocolType() != DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP5350)
+            if (IDT_Device.getProtocolType() == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP5350)
             {
                 return RETURN_CODE.FAIL_RC;
             }
@@ -1124,7 +1124,7 @@ namespace SelnoLor
 
                     }
 
-                    strResponse = strResponse + "ERROR:  device_sendDataCommand Delete Keys " + String.Format("(%02X)", (ushort)rt) + " " + errorCode.getErrorString(rt) + "\r\n";
+                    strResponse = strResponse + "ERROR:  device_sendDataCommand Delete Keys " + String.Format("({0:X2})", (ushort)rt) + " " + errorCode.getErrorString(rt) + "\r\n";
 
                     return rt;
 
@@ -1281,7 +1281,7 @@ namespace SelnoLor
 
                     }
                     strResponse = "ERROR: " + rt + " - " + strResponse;
-                    strResponse = strResponse + "ERROR: device_sendDataCommand Load Certificate " + String.Format("(%02X)", (ushort)rt) + " " + errorCode.getErrorString(rt) + "\r\n";
+                    strResponse = strResponse + "ERROR: device_sendDataCommand Load Certificate " + String.Format("({0:X2})", (ushort)rt) + " " + errorCode.getErrorString(rt) + "\r\n";
 
                     return rt;
 
@@ -1349,7 +1349,7 @@ namespace SelnoLor
 
                     }
                     strResponse = "ERROR: " + rt + " - " + strResponse;
-                    strResponse = strResponse + "ERROR: device_sendDataCommand Load Certificate " + String.Format("(%02X)", (ushort)rt) + " " + errorCode.getErrorString(rt) + "\r\n";
+                    strResponse = strResponse + "ERROR: device_sendDataCommand Load Certificate " + String.Format("({0:X2})", (ushort)rt) + " " + errorCode.getErrorString(rt) + "\r\n";
 
                     return rt;
 
@@ -1422,7 +1422,7 @@ namespace SelnoLor
                     }
                     strResponse = "Get CA Certificate: " + cmd + "\r\n";
                     strResponse = strResponse + "Response: " + System.Text.Encoding.UTF8.GetString(data) + "\r\n";
-                    strResponse = strResponse + "ERROR: Get CA Certificate " + String.Format("(%02X)", (ushort)rt) + " " + errorCode.getErrorString(rt) + "\r\n";
+                    strResponse = strResponse + "ERROR: Get CA Certificate " + String.Format("({0:X2})", (ushort)rt) + " " + errorCode.getErrorString(rt) + "\r\n";
                     return rt;
                 }
             }
@@ -1458,7 +1458,7 @@ namespace SelnoLor
                     }
                     strResponse = "Get Sub-CA Certificate: " + cmd + "\r\n";
                     strResponse = strResponse + "Response: " + System.Text.Encoding.UTF8.GetString(data) + "\r\n";
-                    strResponse = strResponse + "ERROR: Get Sub-CA Certificate " + String.Format("(%02X)", (ushort)rt) + " " + errorCode.getErrorString(rt) + "\r\n";
+                    strResponse = strResponse + "ERROR: Get Sub-CA Certificate " + String.Format("({0:X2})", (ushort)rt) + " " + errorCode.getErrorString(rt) + "\r\n";
                     return rt;
                 }
             }
@@ -1477,7 +1477,7 @@ namespace SelnoLor
 
             if (rc != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
-                strResponse = "ERROR: device_sendDataCommand_ext " + String.Format("(%02X)", (ushort)rc) + " " + errorCode.getErrorString(rc) + "\r\n";
+                strResponse = "ERROR: device_sendDataCommand_ext " + String.Format("({0:X2})", (ushort)rc) + " " + errorCode.getErrorString(rc) + "\r\n";
                 return retVal;
             }
             retVal = true;

@@ -232,7 +232,7 @@ namespace SelnoLor
                 {
                     // Only a response that contains the success marker is split into two blocks.
                     // Any other successful response is returned whole in certCSK.
-                    if (responseString.Contains(XPIUtilityDefs.NGA_SUCCESS_RESPONSE_OK_SPI))
+                    if (responseString.Contains(SPIMFGDefs.NGA_SUCCESS_RESPONSE_OK_SPI))
                     {
                         // Big-endian 16-bit length at bytes 3..4, e.g. response[3]=0x01 and
                         // response[4]=0x20 give 0x0120 = 288 bytes. The CSK data starts at offset
@@ -295,7 +295,7 @@ namespace SelnoLor
                 String responseString = Common.getHexStringFromBytes(response).ToUpper();
                 if (rtnRet == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
-                    if (responseString.Contains(XPIUtilityDefs.NGA_SUCCESS_RESPONSE_OK_SPI))
+                    if (responseString.Contains(SPIMFGDefs.NGA_SUCCESS_RESPONSE_OK_SPI))
                     {
                         // In this method the first block goes to certCEK and the second to
                         // certCSK, the reverse of the order used in ActivateDeviceSecurity.
@@ -389,7 +389,7 @@ namespace SelnoLor
                 String responseString = Common.getHexStringFromBytes(response).ToUpper();
                 if (rtnRet == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
-                    if (responseString.Contains(XPIUtilityDefs.NGA_SUCCESS_RESPONSE_OK_SPI))
+                    if (responseString.Contains(SPIMFGDefs.NGA_SUCCESS_RESPONSE_OK_SPI))
                     {
                         certCEK = new byte[response[4] + (response[3] * 256)];
                         certCSK = new byte[response[certCEK.Length + 7] + (response[certCEK.Length + 6] * 256)];
@@ -471,7 +471,7 @@ namespace SelnoLor
                 String responseString = Common.getHexStringFromBytes(response).ToUpper();
                 if (rtnRet == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
-                    if (responseString.Contains(XPIUtilityDefs.NGA_SUCCESS_RESPONSE_OK_SPI))
+                    if (responseString.Contains(SPIMFGDefs.NGA_SUCCESS_RESPONSE_OK_SPI))
                     {
                         certCEK = new byte[response[4] + (response[3] * 256)];
                         certCSK = new byte[response[certCEK.Length + 7] + (response[certCEK.Length + 6] * 256)];
@@ -1145,7 +1145,7 @@ namespace SelnoLor
                CSK_Len_FirstByte = certCSK.Length;
                if (result.Length < 5)
                {
-                   strResponse = XPIUtilityDefs.NGA_SUCCESS_RESPONSE_OK_SPI; 
+                   strResponse = SPIMFGDefs.NGA_SUCCESS_RESPONSE_OK_SPI; 
                    return RETURN_CODE.RETURN_CODE_DO_FAIL;
                }
                
