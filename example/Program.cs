@@ -19,7 +19,7 @@ namespace Example
             IDT_Device.queueReply(RETURN_CODE.RETURN_CODE_DO_SUCCESS, new byte[0]);
             string dataTosign = "", signdata = "", strResponse = "";
             RETURN_CODE rt = SMFG.MasterReset("12345678", "", ref dataTosign, ref signdata, ref strResponse);
-            Console.WriteLine("MasterReset: " + rt + " " + strResponse);
+            Console.WriteLine("MasterReset: " + rt);
             Console.WriteLine("  signed data: " + dataTosign);
             Console.WriteLine("  signature:   " + signdata);
 

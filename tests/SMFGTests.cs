@@ -248,6 +248,20 @@ namespace Tests
         }
 
         [Fact]
+        public void MasterResetWithUser_OnAnUnknownProtocol_SendsTheFixedCommandOfTheDeviceType()
+        {
+            attach(P.DEVICE_PROTOCOL_UNKNOWN, IDT_DEVICE_Types.IDT_DEVICE_BT_EASYTAP);
+            reply();
+            Assert.Equal(ok, SMFG.MasterResetWithUser(false, SigningFixture.User, SigningFixture.Password, serial, "", ref dataTosign, ref signdata, ref strResponse));
+            Assert.Equal("9901000001024511B3BF25C43C3496F9FCEB6582D900FD13737614F9C30AEF8A51B4AD38C75ED3F9", sent(0));
+
+            attach(P.DEVICE_PROTOCOL_UNKNOWN, IDT_DEVICE_Types.IDT_DEVICE_USB_SHUTTLE);
+            reply();
+            Assert.Equal(ok, SMFG.MasterResetWithUser(false, SigningFixture.User, SigningFixture.Password, serial, "", ref dataTosign, ref signdata, ref strResponse));
+            Assert.Equal("990100000102451400000000000002FAA5960080C73DD800060300010B49444720555344303031", sent(0));
+        }
+
+        [Fact]
         public void LoadCertificateTimestamp_WithUser_OnVP5350_SignsTimesAndCertificate()
         {
             attach(P.DEVICE_PROTOCOL_VP5350);
