@@ -81,6 +81,16 @@ namespace Tests
         }
 
         /// <summary>
+        /// The command, on this protocol, answers expected and sends nothing to the reader.
+        /// </summary>
+        protected static void refused(DEVICE_PROTOCOL_Types protocol, RETURN_CODE expected, Func<RETURN_CODE> command)
+        {
+            attach(protocol);
+            Assert.Equal(expected, command());
+            Assert.Equal(0, sentCount());
+        }
+
+        /// <summary>
         /// A parameter as the command strings carry it: its length in two bytes, then the hex.
         /// </summary>
         protected static string param(string hex)

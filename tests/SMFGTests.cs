@@ -340,12 +340,6 @@ namespace Tests
         {
             byte[] cert = null, nonce = null;
             string[] crl = { "", "", "", "", "", "AA" };
-            Action<P, RETURN_CODE, Func<RETURN_CODE>> refused = (protocol, expected, command) =>
-            {
-                attach(protocol);
-                Assert.Equal(expected, command());
-                Assert.Equal(0, sentCount());
-            };
             RETURN_CODE fail = RETURN_CODE.FAIL_RC;
             refused(P.DEVICE_PROTOCOL_NGA, fail, () => SMFG.SMFG_SetCRL(crl, ref strResponse));
             refused(P.DEVICE_PROTOCOL_VP3300, fail, () => SMFG.SMFG_RemoveCRL(crl, ref strResponse));

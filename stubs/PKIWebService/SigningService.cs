@@ -75,7 +75,6 @@ namespace PKIWebService
             request.Load(context.Request.InputStream);
             XmlNamespaceManager names = new XmlNamespaceManager(request.NameTable);
             names.AddNamespace("soap", "http://schemas.xmlsoap.org/soap/envelope/");
-            names.AddNamespace("pki", ns);
             XmlElement call = (XmlElement)request.SelectSingleNode("/soap:Envelope/soap:Body/*", names);
             byte[] data = Convert.FromBase64String(text(call, "data"));
 
