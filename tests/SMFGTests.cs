@@ -37,20 +37,28 @@ namespace Tests
             attach(P.DEVICE_PROTOCOL_VP3300);
             byte[] csk = Enumerable.Repeat((byte)0x11, 1000).ToArray();
             byte[] cek = Enumerable.Repeat((byte)0x22, 30).ToArray();
-            reply(new byte[] { 0x82, 0x00, 0xE8, 0x03 }.Concat(csk).Concat(new byte[] { 0x00, 0x00, 30, 0x00 }).Concat(cek).ToArray());
+            reply(new byte[] { 0x82, 0x00, 0xE8, 0x03 }.Concat(csk).Concat(new byte[] { 0x82, 0x00, 30, 0x00 }).Concat(cek).ToArray());
             byte[] certCSK = null, certCEK = null;
 
             Assert.Equal(ok, SMFG.GetDeviceCert2(ref certCSK, ref certCEK));
             Assert.Equal("0534", sent(0));
             Assert.Equal(csk, certCSK);
             Assert.Equal(cek, certCEK);
+
+            // On VP5350 the CEK comes first; each block has the tag, a byte, then its length.
+            attach(P.DEVICE_PROTOCOL_VP5350);
+            reply(0x82, 0x00, 0x02, 0x00, 0xE1, 0xE2, 0x82, 0x00, 0x03, 0x00, 0xC1, 0xC2, 0xC3);
+            Assert.Equal(ok, SMFG.GetDeviceCert2(ref certCSK, ref certCEK));
+            Assert.Equal("9901000005014105712C", sent(0));
+            Assert.Equal(new byte[] { 0xC1, 0xC2, 0xC3 }, certCSK);
+            Assert.Equal(new byte[] { 0xE1, 0xE2 }, certCEK);
         }
 
         [Fact]
         public void GetDeviceCertReturnResponse_OnVP5350_HandsBackTheWholeReply()
         {
             attach(P.DEVICE_PROTOCOL_VP5350);
-            byte[] response = { 0x03, 0x00, 0xC1, 0xC2, 0xC3 };
+            byte[] response = { 0x82, 0x00, 0x03, 0x00, 0xC1, 0xC2, 0xC3 };
             reply(response);
             byte[] certCSK = null, deviceResponse = null;
 
@@ -240,6 +248,13 @@ namespace Tests
             signdata = "";
             Assert.NotEqual(ok, SMFG.MasterResetWithUser(true, SigningFixture.User, "wrong", serial, "", ref dataTosign, ref signdata, ref strResponse));
             Assert.Equal("ERROR: Unknown user name or wrong password.", strResponse);
+            Assert.Equal(1, sentCount());
+
+            attach(P.DEVICE_PROTOCOL_NGA);
+            reply(0x01);
+            reply(0x56, 0x00);
+            Assert.NotEqual(ok, SMFG.MasterResetWithUser(true, SigningFixture.User, "wrong", serial, "", ref dataTosign, ref signdata, ref strResponse));
+            Assert.EndsWith("Unknown user name or wrong password.\r\n", strResponse);
             Assert.Equal(1, sentCount());
 
             string response = "";

@@ -113,9 +113,8 @@ namespace SelnoLor
                             Array.Copy(byteOutStringFromDevice, 2, certCSK, 0, rspLength - 2);
                         }
 
-                        // The search is on the hex text, so "8210" can also match at an odd nibble
-                        // or inside the payload, not only at the start.
-                        if (respString.Contains("8210"))
+                        // A reply that starts with 82 10 holds the CSK alone.
+                        if (respString.StartsWith("8210"))
                         {
                             certCSK = new byte[byteOutStringFromDevice[2] + byteOutStringFromDevice[3] * 256];
                             Array.Copy(byteOutStringFromDevice, 4, certCSK, 0, certCSK.Length);
@@ -138,9 +137,9 @@ namespace SelnoLor
                             {
                                 string signDatalength = byteOutStringFromDevice[offsetToCEK].ToString();
                                 string signDatalength1 = byteOutStringFromDevice[offsetToCEK + 1].ToString();
-                                // The CEK length takes its low byte from offsetToCEK + 2 and its
-                                // high byte from offsetToCEK. The data starts at offsetToCEK + 4.
-                                certCEK = new byte[byteOutStringFromDevice[offsetToCEK + 2] + byteOutStringFromDevice[offsetToCEK] * 256];
+                                // The CEK length is little-endian at offsetToCEK + 2 and + 3. The data
+                                // starts at offsetToCEK + 4.
+                                certCEK = new byte[byteOutStringFromDevice[offsetToCEK + 2] + byteOutStringFromDevice[offsetToCEK + 3] * 256];
                                 Array.Copy(byteOutStringFromDevice, offsetToCEK + 4, certCEK, 0, certCEK.Length);
                                 string hexTempCEK = Common.getHexStringFromBytes(certCEK);
                             }
@@ -172,15 +171,15 @@ namespace SelnoLor
                         }
 
                         // In this layout the CEK comes first. Its length is little-endian in bytes
-                        // 0 and 1 and its data starts at byte 4. The CSK length is read from the
-                        // two bytes at 2 + CEK length.
-                        certCEK = new byte[byteOutStringFromDevice[0] + byteOutStringFromDevice[1] * 256];
-                        certCSK = new byte[byteOutStringFromDevice[2 + certCEK.Length] + byteOutStringFromDevice[3 + certCEK.Length] * 256];
+                        // 2 and 3, after the tag, and its data starts at byte 4. The CSK block
+                        // follows with the same 4-byte header, its length at 6 + CEK length.
+                        certCEK = new byte[byteOutStringFromDevice[2] + byteOutStringFromDevice[3] * 256];
+                        certCSK = new byte[byteOutStringFromDevice[6 + certCEK.Length] + byteOutStringFromDevice[7 + certCEK.Length] * 256];
 
                         Array.Copy(byteOutStringFromDevice, 4, certCEK, 0, certCEK.Length);
-                        // The CSK data starts right after the CEK data, at 4 + CEK length. Both
-                        // copies throw if the reply is shorter than the lengths it declares.
-                        Array.Copy(byteOutStringFromDevice, 4 + certCEK.Length, certCSK, 0, certCSK.Length);
+                        // The CSK data starts after its header, at 8 + CEK length. Both copies
+                        // throw if the reply is shorter than the lengths it declares.
+                        Array.Copy(byteOutStringFromDevice, 8 + certCEK.Length, certCSK, 0, certCSK.Length);
 
                         break;
                     }
@@ -225,10 +224,10 @@ namespace SelnoLor
                     }
                 }
 
-                // Here the CSK length is little-endian in bytes 0 and 1 and the data starts at
-                // byte 2. For example, 00 02 gives 512 bytes copied from offset 2.
-                certCSK = new byte[byteOutStringFromDevice[0] + byteOutStringFromDevice[1] * 256];
-                Array.Copy(byteOutStringFromDevice, 2, certCSK, 0, certCSK.Length);
+                // As in GetDeviceCert, the CSK length is little-endian in bytes 2 and 3, after the
+                // tag, and the data starts at byte 4. For example, 00 02 gives 512 bytes.
+                certCSK = new byte[byteOutStringFromDevice[2] + byteOutStringFromDevice[3] * 256];
+                Array.Copy(byteOutStringFromDevice, 4, certCSK, 0, certCSK.Length);
             }
             else
             {
@@ -449,10 +448,9 @@ namespace SelnoLor
                 byte[] byteCommand49SignData = Common.getByteArray(dataTosign);
 
                 rt = pki_SecureMFG(false, byteCommand49SignData, serialnum, ref signdata, ref strResponse);
-                // Only an empty signature stops the send here. A non-empty signature goes on to
-                // the device even if the signing call returned a failure code, and that code is
-                // then replaced by the result of the device send.
-                if (string.IsNullOrEmpty(signdata))
+                // A failed signing call stops the send as an empty signature does, so that no
+                // earlier signature left in signdata goes to the device.
+                if (rt != RETURN_CODE.PKI_SMFG_SUCCESS || string.IsNullOrEmpty(signdata))
                 {
                     strResponse = "ERROR: No Data Obtained!";
                     return RETURN_CODE.PKI_SMFG_ERROR_DATA_BLANK;
@@ -540,7 +538,7 @@ namespace SelnoLor
                 byte[] byteCommand49SignData = Common.getByteArray(dataTosign);
 
                 rt = pki_SecureMFG(false, byteCommand49SignData, serialnum, ref signdata, ref strResponse);
-                if (string.IsNullOrEmpty(signdata))
+                if (rt != RETURN_CODE.PKI_SMFG_SUCCESS || string.IsNullOrEmpty(signdata))
                 {
                     strResponse = "ERROR: No Data Obtained!";
                     return RETURN_CODE.PKI_SMFG_ERROR_DATA_BLANK;
@@ -693,7 +691,7 @@ namespace SelnoLor
 
 
             RETURN_CODE rt = pki_SecureMFG(false, byteCommand49SignData, serialnum, ref signdata, ref strResponse);
-            if (string.IsNullOrEmpty(signdata))
+            if (rt != RETURN_CODE.PKI_SMFG_SUCCESS || string.IsNullOrEmpty(signdata))
             {
                 strResponse = "ERROR: No Data Obtained!";
 
@@ -809,7 +807,8 @@ namespace SelnoLor
                     strResponse = strResponse + "0x" + dataTosign + "\r\n";
 
                     string _signdata = "";
-                    rt = PKIWeb.API.pki_SignMFGCommand_NGA(false, serialnum, byteCommand49SignData, ref _signdata);
+                    string signResponse = "";
+                    rt = PKIWeb.API.pki_SignMFGCommand_NGA_WithUser(isTest, username, encryptedpwd, serialnum, byteCommand49SignData, ref _signdata, ref signResponse);
                     strResponse = strResponse + "SIGNED DATA: ";
                     strResponse = strResponse + _signdata + "\r\n";
 
@@ -817,7 +816,7 @@ namespace SelnoLor
                     // RETURN_CODE_DO_SUCCESS.
                     if (rt != RETURN_CODE.PKI_SMFG_SUCCESS)
                     {
-                        strResponse = strResponse + "ERROR: pki_SignMFGCommand_NGA fail\r\n";
+                        strResponse = strResponse + "ERROR: pki_SignMFGCommand_NGA fail: " + signResponse + "\r\n";
                         return rt;
                     }
 
@@ -869,9 +868,8 @@ namespace SelnoLor
         }
 
         /// <summary>
-        /// Same NGA flow as the NGA branch of MasterResetWithUser, but with the isTest choice
-        /// passed through. The first EasyTap type also uses "1001" in place of "1045" and the
-        /// longer timeout.
+        /// Same NGA flow as the NGA branch of MasterResetWithUser, but signed without a user. The
+        /// first EasyTap type also uses "1001" in place of "1045" and the longer timeout.
         /// </summary>
         public static RETURN_CODE MasterResetNGA(bool isTest, string serialnum, string fileContent, ref string dataTosign, ref string signdata, ref string strResponse)
         {

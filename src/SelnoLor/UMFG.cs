@@ -348,8 +348,7 @@ namespace SelnoLor
                 }
                 else
                 {
-                    // Here the L100 helper receives (certCEK, certCSK) in its declared parameter
-                    // order. The WithTimeout variants below pass (certCSK, certCEK) instead.
+                    // The L100 helper receives (certCEK, certCSK) in its declared parameter order.
                     rtnRet = ActivateDeviceSecuritNGA_L100(ref certCEK, ref certCSK, ref CEKKey);
                 }
             }
@@ -431,9 +430,7 @@ namespace SelnoLor
                 }
                 else
                 {
-                    // The argument order is swapped relative to ActivateDeviceSecurity2, so the
-                    // outputs land in the opposite ref parameters.
-                    rtnRet = ActivateDeviceSecuritNGA_L100(ref certCSK, ref certCEK, ref CEKKey);
+                    rtnRet = ActivateDeviceSecuritNGA_L100(ref certCEK, ref certCSK, ref CEKKey);
                 }
             }
 
@@ -513,7 +510,7 @@ namespace SelnoLor
                 }
                 else
                 {
-                    rtnRet = ActivateDeviceSecuritNGA_L100(ref certCSK, ref certCEK, ref CEKKey);
+                    rtnRet = ActivateDeviceSecuritNGA_L100(ref certCEK, ref certCSK, ref CEKKey);
                 }
             }
 
@@ -597,12 +594,12 @@ namespace SelnoLor
                 {
                     return rtnRet;
                 }
-                // Device status byte 4 must be 0 for success. For a 5 to 7 byte reply with byte 3
+                // Device status byte 4 must be 0 for success. For a 6 or 7 byte reply with byte 3
                 // equal to 0, bytes 4..5 are returned as a big-endian code, e.g. 0x01 0x02 gives
-                // 0x0102. On a 5-byte reply, reading result[5] throws.
+                // 0x0102. A shorter reply is DO_FAIL.
                 if (result[4] != 0x00 || result.Length < 6)
                 {
-                    if (result.Length == 5 || result.Length == 6 || result.Length == 7)
+                    if (result.Length == 6 || result.Length == 7)
                     {
                         if (result[3] == 0x00)
                         {
@@ -655,7 +652,7 @@ namespace SelnoLor
                 }
                 if (result[4] != 0x00 || result.Length < 6)
                 {
-                    if (result.Length == 5 || result.Length == 6 || result.Length == 7)
+                    if (result.Length == 6 || result.Length == 7)
                     {
                         if (result[3] == 0x00)
                         {
@@ -791,7 +788,7 @@ namespace SelnoLor
                 // as in ValidateCertTree.
                 if (rxBuf[4] != 0x00 || rxBuf.Length < 6)
                 {
-                    if (rxBuf.Length == 5 || rxBuf.Length == 6 || rxBuf.Length == 7)
+                    if (rxBuf.Length == 6 || rxBuf.Length == 7)
                     {
                         if (rxBuf[3] == 0x00)
                         {
@@ -873,7 +870,7 @@ namespace SelnoLor
             }
             if (result[4] != 0x00 || result.Length < 6)
             {
-                if (result.Length == 5 || result.Length == 6 || result.Length == 7)
+                if (result.Length == 6 || result.Length == 7)
                 {
                     if (result[3] == 0x00)
                     {
@@ -937,7 +934,7 @@ namespace SelnoLor
             }
             if (result[4] != 0x00 || result.Length < 6)
             {
-                if (result.Length == 5 || result.Length == 6 || result.Length == 7)
+                if (result.Length == 6 || result.Length == 7)
                 {
                     if (result[3] == 0x00)
                     {
@@ -1000,7 +997,7 @@ namespace SelnoLor
             }
             if (result[4] != 0x00 || result.Length < 6)
             {
-                if (result.Length == 5 || result.Length == 6 || result.Length == 7)
+                if (result.Length == 6 || result.Length == 7)
                 {
                     if (result[3] == 0x00)
                     {
