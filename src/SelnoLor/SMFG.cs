@@ -49,7 +49,7 @@ namespace SelnoLor
 
                 byte[] byteCommand20 = Common.getByteArray(tmpStrCommmand);
                 timeout = 60000;
-                rt = (RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(byteCommand20, ref respDevice, true, timeout);
+                rt = IDTechSDK.IDTechComm.sendCommand(byteCommand20, ref respDevice, true, timeout);
 
                 // A reply starting with 0x82 that is longer than 128 bytes is treated as a
                 // certificate. Otherwise, a reply of 128, 256 or 512 bytes that starts with 0x80
@@ -148,7 +148,7 @@ namespace SelnoLor
                     }
                 case 133:
                     {
-                        rt = (RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(Common.getByteArray("9901000005014105712C"), ref byteOutStringFromDevice, true, timeout);
+                        rt = IDTechSDK.IDTechComm.sendCommand(Common.getByteArray("9901000005014105712C"), ref byteOutStringFromDevice, true, timeout);
                         int rspLength = byteOutStringFromDevice.Length;
 
                         certCSK = new byte[rspLength];
@@ -202,7 +202,7 @@ namespace SelnoLor
             RETURN_CODE rt;
             if (IDT_Device.getProtocolType() == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP5350)
             {
-                rt = (RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(Common.getByteArray("99010000050105712C"), ref byteOutStringFromDevice, true, 60000);
+                rt = IDTechSDK.IDTechComm.sendCommand(Common.getByteArray("99010000050105712C"), ref byteOutStringFromDevice, true, 60000);
                 int rspLength = byteOutStringFromDevice.Length;
 
                 certCSK = new byte[rspLength];
@@ -270,7 +270,7 @@ namespace SelnoLor
                 }
 
                 cmdBuff = Common.getByteArray(_commandstring);
-                rt = (RETURN_CODE)IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("01")[0], Common.getByteArray("23")[0], cmdBuff, ref byteOutStringFromDevice, timeout, true);
+                rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("01")[0], Common.getByteArray("23")[0], cmdBuff, ref byteOutStringFromDevice, timeout, true);
 
                 if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
@@ -323,7 +323,7 @@ namespace SelnoLor
                     return rt;
                 }
                 cmdBuff = Common.getByteArray(_commandstring);
-                rt = (RETURN_CODE)IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("01")[0], Common.getByteArray("31")[0], cmdBuff, ref byteOutStringFromDevice, timeout, true);
+                rt = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray("01")[0], Common.getByteArray("31")[0], cmdBuff, ref byteOutStringFromDevice, timeout, true);
 
                 if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
@@ -738,9 +738,9 @@ namespace SelnoLor
             if (deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP3300 || deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP5350)
             {
                 byte[] commandbyte = new byte[2];
-                commandbyte[0] = (byte)0x21;
+                commandbyte[0] = 0x21;
                 byte[] subcommandbyte = new byte[2];
-                subcommandbyte[0] = (byte)0x01;
+                subcommandbyte[0] = 0x01;
                 rt = SMFG_SendCommandNonce(commandbyte, subcommandbyte, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
             }
             return rt;
@@ -757,9 +757,9 @@ namespace SelnoLor
             if (deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP3300 || deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP5350)
             {
                 byte[] commandbyte = new byte[2];
-                commandbyte[0] = (byte)0x21;
+                commandbyte[0] = 0x21;
                 byte[] subcommandbyte = new byte[2];
-                subcommandbyte[0] = (byte)0x01;
+                subcommandbyte[0] = 0x01;
                 rt = SMFG_SendCommandNonceWithUser(isTest, username, encryptedpwd, commandbyte, subcommandbyte, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
             }
             else if (deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_UNKNOWN)
@@ -777,7 +777,7 @@ namespace SelnoLor
                     commandstring = "990100000102451400000000000002FAA5960080C73DD800060300010B49444720555344303031";
                 }
                 byte[] respDevice = null;
-                rt = (RETURN_CODE)IDT_Device.SharedController.device_sendDataCommand(commandstring, false, ref respDevice, (int)500, false, deviceCMD);
+                rt = IDT_Device.SharedController.device_sendDataCommand(commandstring, false, ref respDevice, 500, false, deviceCMD);
 
             }
             else if (deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_NGA || deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_IMAGING)
@@ -791,7 +791,7 @@ namespace SelnoLor
                 // The NGA nonce response buffer is replaced by the call. Its hex form, in upper
                 // case, leads the signed data, followed by the serial as ASCII hex and the command
                 // string built by rki.
-                rt = (RETURN_CODE)SMFG_GetDeviceNonceNGA(serialnum, ref response);
+                rt = SMFG_GetDeviceNonceNGA(serialnum, ref response);
                 if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
                     nonce = Common.getHexStringFromBytes(response).ToUpper();
@@ -829,16 +829,16 @@ namespace SelnoLor
                     {
                         timeout = 6000;
                     }
-                    rt = (RETURN_CODE)IDT_Device.SharedController.device_sendDataCommand(tmpStrCommmand, false, ref byteCommand49, (int)timeout, false, "");
+                    rt = IDT_Device.SharedController.device_sendDataCommand(tmpStrCommmand, false, ref byteCommand49, timeout, false, "");
                     strResponse = Common.getHexStringFromBytes(byteCommand49);
                     // A reply whose first byte is 0x56 counts as success. Anything else is an
                     // error, with the status taken from bytes 1 and 2 when the reply is 128, 256
                     // or 512 bytes long and starts with 0x80.
-                    if (byteCommand49[0] != (byte)0x56 || byteCommand49.Length < (int)0x2)
+                    if (byteCommand49[0] != 0x56 || byteCommand49.Length < 0x2)
                     {
                         if (byteCommand49.Length == 0x80 || byteCommand49.Length == 0x100 || byteCommand49.Length == 0x200)
                         {
-                            if (byteCommand49[0] == (byte)0x80)
+                            if (byteCommand49[0] == 0x80)
                             {
                                 rt = (RETURN_CODE)((byteCommand49[1] << 8) + (byteCommand49[2]));
                             }
@@ -847,18 +847,18 @@ namespace SelnoLor
 
                         return rt;
                     }
-                    if (byteCommand49[0] != (byte)0x56 || byteCommand49.Length < 0x2)
+                    if (byteCommand49[0] != 0x56 || byteCommand49.Length < 0x2)
                     {
                         if (byteCommand49.Length == 0x80 || byteCommand49.Length == 0x100 || byteCommand49.Length == 200)
                         {
-                            if (byteCommand49[0] == (byte)0x80)
+                            if (byteCommand49[0] == 0x80)
                             {
                                 rt = (RETURN_CODE)((byteCommand49[1] << 8) + (byteCommand49[2]));
                             }
                         }
                         strResponse = strResponse + "ERROR : device_sendDataCommand Master Reset " + String.Format("({0:X2})", (ushort)rt) + " " + errorCode.getErrorString(rt) + "\r\n";
 
-                        return (RETURN_CODE)RETURN_CODE.FAIL_RC;
+                        return RETURN_CODE.FAIL_RC;
                     }
 
                     return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
@@ -890,7 +890,7 @@ namespace SelnoLor
                 byte[] response = new byte[512];
 
                 string nonce = "";
-                rt = (RETURN_CODE)SMFG_GetDeviceNonceNGA(serialnum, ref response);
+                rt = SMFG_GetDeviceNonceNGA(serialnum, ref response);
                 if (rt == RETURN_CODE.RETURN_CODE_DO_SUCCESS)
                 {
                     nonce = Common.getHexStringFromBytes(response).ToUpper();
@@ -926,13 +926,13 @@ namespace SelnoLor
                     {
                         timeout = 6000;
                     }
-                    rt = (RETURN_CODE)IDT_Device.SharedController.device_sendDataCommand(tmpStrCommmand, false, ref byteCommand49, (int)timeout, false, "");
+                    rt = IDT_Device.SharedController.device_sendDataCommand(tmpStrCommmand, false, ref byteCommand49, timeout, false, "");
                     strResponse = Common.getHexStringFromBytes(byteCommand49);
-                    if (byteCommand49[0] != (byte)0x56 || byteCommand49.Length < (int)0x2)
+                    if (byteCommand49[0] != 0x56 || byteCommand49.Length < 0x2)
                     {
                         if (byteCommand49.Length == 0x80 || byteCommand49.Length == 0x100 || byteCommand49.Length == 0x200)
                         {
-                            if (byteCommand49[0] == (byte)0x80)
+                            if (byteCommand49[0] == 0x80)
                             {
                                 rt = (RETURN_CODE)((byteCommand49[1] << 8) + (byteCommand49[2]));
                             }
@@ -941,18 +941,18 @@ namespace SelnoLor
 
                         return rt;
                     }
-                    if (byteCommand49[0] != (byte)0x56 || byteCommand49.Length < (int)0x2)
+                    if (byteCommand49[0] != 0x56 || byteCommand49.Length < 0x2)
                     {
                         if (byteCommand49.Length == 0x80 || byteCommand49.Length == 0x100 || byteCommand49.Length == 0x200)
                         {
-                            if (byteCommand49[0] == (byte)0x80)
+                            if (byteCommand49[0] == 0x80)
                             {
                                 rt = (RETURN_CODE)((byteCommand49[1] << 8) + (byteCommand49[2]));
                             }
                         }
                         strResponse = strResponse + "ERROR: device_sendDataCommand Master Reset " + String.Format("({0:X2})", (ushort)rt) + " " + errorCode.getErrorString(rt) + "\r\n";
 
-                        return (RETURN_CODE)RETURN_CODE.FAIL_RC;
+                        return RETURN_CODE.FAIL_RC;
                     }
 
                     return RETURN_CODE.RETURN_CODE_DO_SUCCESS;
@@ -971,10 +971,10 @@ namespace SelnoLor
             }
 
             byte[] commandbyte = new byte[2];
-            commandbyte[0] = (byte)0x21;
+            commandbyte[0] = 0x21;
 
             byte[] subcommandbyte = new byte[2];
-            subcommandbyte[0] = (byte)0x52;
+            subcommandbyte[0] = 0x52;
             return SMFG_SendCommandNonce(commandbyte, subcommandbyte, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
         }
         /// <summary>
@@ -988,10 +988,10 @@ namespace SelnoLor
             if (deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP3300 || deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP5350)
             {
                 byte[] commandbyte = new byte[2];
-                commandbyte[0] = (byte)0x21;
+                commandbyte[0] = 0x21;
 
                 byte[] subcommandbyte = new byte[2];
-                subcommandbyte[0] = (byte)0x50;
+                subcommandbyte[0] = 0x50;
                 rt = SMFG_SendCommandNonce(commandbyte, subcommandbyte, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
             }
             return rt;
@@ -1004,10 +1004,10 @@ namespace SelnoLor
             if (deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP3300 || deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP5350)
             {
                 byte[] commandbyte = new byte[2];
-                commandbyte[0] = (byte)0x21;
+                commandbyte[0] = 0x21;
 
                 byte[] subcommandbyte = new byte[2];
-                subcommandbyte[0] = (byte)0x50;
+                subcommandbyte[0] = 0x50;
                 rt = SMFG_SendCommandNonceWithUser(isTest, username, encryptedpwd, commandbyte, subcommandbyte, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
             }
             return rt;
@@ -1027,10 +1027,10 @@ namespace SelnoLor
             else
             {
                 byte[] commandbyte = new byte[2];
-                commandbyte[0] = (byte)0x21;
+                commandbyte[0] = 0x21;
 
                 byte[] subcommandbyte = new byte[2];
-                subcommandbyte[0] = (byte)0x55;
+                subcommandbyte[0] = 0x55;
                 rt = SMFG_SendCommandNonce(commandbyte, subcommandbyte, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
             }
             return rt;
@@ -1048,10 +1048,10 @@ namespace SelnoLor
             else
             {
                 byte[] commandbyte = new byte[2];
-                commandbyte[0] = (byte)0x21;
+                commandbyte[0] = 0x21;
 
                 byte[] subcommandbyte = new byte[2];
-                subcommandbyte[0] = (byte)0x53;
+                subcommandbyte[0] = 0x53;
                 rt = SMFG_SendCommandNonce(commandbyte, subcommandbyte, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
             }
             return rt;
@@ -1106,16 +1106,16 @@ namespace SelnoLor
                 byte[] byteCommand49 = new byte[30];
                 byte[] byteCommand49IDTG = Common.getByteArray(tmpStrCommmand);
                 int timeout = 3000;
-                rt = (RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(byteCommand49IDTG, ref byteCommand49, true, timeout);
+                rt = IDTechSDK.IDTechComm.sendCommand(byteCommand49IDTG, ref byteCommand49, true, timeout);
                 strResponse = Common.getHexStringFromBytes(byteCommand49);
                 // A reply starting with 0x82 is success and falls through, returning the rt from
                 // sendCommand.
-                if (byteCommand49[0] != (byte)0x82 || byteCommand49.Length < (int)0x2)
+                if (byteCommand49[0] != 0x82 || byteCommand49.Length < 0x2)
                 {
 
                     if (byteCommand49.Length == 0x80 || byteCommand49.Length == 0x100 || byteCommand49.Length == 512)
                     {
-                        if (byteCommand49[0] == (byte)0x80)
+                        if (byteCommand49[0] == 0x80)
                         {
                             rt = (RETURN_CODE)((byteCommand49[1] << 8) + (byteCommand49[2]));
                         }
@@ -1132,10 +1132,10 @@ namespace SelnoLor
             else
             {
                 byte[] commandbyte = new byte[2];
-                commandbyte[0] = (byte)0x21;
+                commandbyte[0] = 0x21;
 
                 byte[] subcommandbyte = new byte[2];
-                subcommandbyte[0] = (byte)0x56;
+                subcommandbyte[0] = 0x56;
                 rt = SMFG_SendCommandNonce(commandbyte, subcommandbyte, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
 
             }
@@ -1156,10 +1156,10 @@ namespace SelnoLor
             else
             {
                 byte[] commandbyte = new byte[2];
-                commandbyte[0] = (byte)0x21;
+                commandbyte[0] = 0x21;
 
                 byte[] subcommandbyte = new byte[2];
-                subcommandbyte[0] = (byte)0x57;
+                subcommandbyte[0] = 0x57;
                 rt = SMFG_SendCommandNonce(commandbyte, subcommandbyte, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
             }
             return rt;
@@ -1175,10 +1175,10 @@ namespace SelnoLor
             else
             {
                 byte[] commandbyte = new byte[2];
-                commandbyte[0] = (byte)0x21;
+                commandbyte[0] = 0x21;
 
                 byte[] subcommandbyte = new byte[2];
-                subcommandbyte[0] = (byte)0x58;
+                subcommandbyte[0] = 0x58;
                 rt = SMFG_SendCommandNonce(commandbyte, subcommandbyte, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
             }
             return rt;
@@ -1195,10 +1195,10 @@ namespace SelnoLor
             else
             {
                 byte[] commandbyte = new byte[2];
-                commandbyte[0] = (byte)0x21;
+                commandbyte[0] = 0x21;
 
                 byte[] subcommandbyte = new byte[2];
-                subcommandbyte[0] = (byte)0x59;
+                subcommandbyte[0] = 0x59;
                 rt = SMFG_SendCommandNonce(commandbyte, subcommandbyte, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse);
             }
             return rt;
@@ -1218,10 +1218,10 @@ namespace SelnoLor
             else
             {
                 byte[] commandbyte = new byte[2];
-                commandbyte[0] = (byte)0x21;
+                commandbyte[0] = 0x21;
 
                 byte[] subcommandbyte = new byte[2];
-                subcommandbyte[0] = (byte)0x58;
+                subcommandbyte[0] = 0x58;
                 rt = SMFG_SendCommandTimestamp(commandbyte, subcommandbyte, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse, 6000);
             }
             return rt;
@@ -1263,16 +1263,16 @@ namespace SelnoLor
                 byte[] byteCommand49 = new byte[30];
                 byte[] byteCommand49IDTG = Common.getByteArray(tmpStrCommmand);
                 int timeout = 3000;
-                rt = (RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(byteCommand49IDTG, ref byteCommand49, true, timeout);
+                rt = IDTechSDK.IDTechComm.sendCommand(byteCommand49IDTG, ref byteCommand49, true, timeout);
                 strResponse = Common.getHexStringFromBytes(byteCommand49);
                 // On a reply starting with 0x82 nothing more is done, and the rt from sendCommand
                 // is returned.
-                if (byteCommand49[0] != (byte)0x82 || byteCommand49.Length < (int)0x2)
+                if (byteCommand49[0] != 0x82 || byteCommand49.Length < 0x2)
                 {
 
                     if (byteCommand49.Length == 0x80 || byteCommand49.Length == 0x100 || byteCommand49.Length == 512)
                     {
-                        if (byteCommand49[0] == (byte)0x80)
+                        if (byteCommand49[0] == 0x80)
                         {
                             rt = (RETURN_CODE)((byteCommand49[1] << 8) + (byteCommand49[2]));
                         }
@@ -1288,10 +1288,10 @@ namespace SelnoLor
             else
             {
                 byte[] commandbyte = new byte[2];
-                commandbyte[0] = (byte)0x21;
+                commandbyte[0] = 0x21;
 
                 byte[] subcommandbyte = new byte[2];
-                subcommandbyte[0] = (byte)0x5A;
+                subcommandbyte[0] = 0x5A;
                 rt = SMFG_SendCommandTimestamp(commandbyte, subcommandbyte, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse, 6000);
             }
             return rt;
@@ -1333,14 +1333,14 @@ namespace SelnoLor
                 byte[] byteCommand49IDTG = Common.getByteArray(tmpStrCommmand);
 
 
-                rt = (RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(byteCommand49IDTG, ref byteCommand49, true, timeout);
+                rt = IDTechSDK.IDTechComm.sendCommand(byteCommand49IDTG, ref byteCommand49, true, timeout);
                 strResponse = Common.getHexStringFromBytes(byteCommand49);
-                if (byteCommand49[0] != (byte)0x82 || byteCommand49.Length < (int)0x2)
+                if (byteCommand49[0] != 0x82 || byteCommand49.Length < 0x2)
                 {
 
                     if (byteCommand49.Length == 0x80 || byteCommand49.Length == 0x100 || byteCommand49.Length == 512)
                     {
-                        if (byteCommand49[0] == (byte)0x80)
+                        if (byteCommand49[0] == 0x80)
                         {
                             rt = (RETURN_CODE)((byteCommand49[1] << 8) + (byteCommand49[2]));
                         }
@@ -1356,10 +1356,10 @@ namespace SelnoLor
             else
             {
                 byte[] commandbyte = new byte[2];
-                commandbyte[0] = (byte)0x21;
+                commandbyte[0] = 0x21;
 
                 byte[] subcommandbyte = new byte[2];
-                subcommandbyte[0] = (byte)0x5A;
+                subcommandbyte[0] = 0x5A;
                 rt = SMFG_SendCommandTimestamp(commandbyte, subcommandbyte, serialnum, fileContent, ref dataTosign, ref signdata, ref strResponse, timeout);
             }
             return rt;
@@ -1402,18 +1402,18 @@ namespace SelnoLor
                 char[] byteCommand = null;
                 string cmd = "8100";
                 byte[] response = new byte[2150];
-                rt = (RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(Common.getByteArray(cmd), ref data, true, timeout);
+                rt = IDTechSDK.IDTechComm.sendCommand(Common.getByteArray(cmd), ref data, true, timeout);
 
                 strResponse = "Get CA Certificate: " + cmd + "\r\n";
                 // The reply is decoded as UTF-8 text for display, so binary certificate bytes may
                 // appear garbled in strResponse.
                 strResponse = strResponse + "Response: " + System.Text.Encoding.UTF8.GetString(data);
 
-                if (data[0] != (byte)0x82 || data.Length < (int)0x2)
+                if (data[0] != 0x82 || data.Length < 0x2)
                 {
                     if (data.Length == 0x80 || data.Length == 0x100 || data.Length == 0x200)
                     {
-                        if (data[0] == (byte)0x80)
+                        if (data[0] == 0x80)
                         {
                             rt = (RETURN_CODE)((data[1] << 8) + (data[2]));
                         }
@@ -1440,16 +1440,16 @@ namespace SelnoLor
                 char[] byteCommand = null;
                 string cmd = "8101";
                 byte[] response = new byte[2150];
-                rt = (RETURN_CODE)IDTechSDK.IDTechComm.sendCommand(Common.getByteArray(cmd), ref data, true, timeout);
+                rt = IDTechSDK.IDTechComm.sendCommand(Common.getByteArray(cmd), ref data, true, timeout);
 
                 strResponse = "Get Sub-CA Certificate: " + cmd + "\r\n";
                 strResponse = strResponse + "Response: " + System.Text.Encoding.UTF8.GetString(data);
 
-                if (data[0] != (byte)0x82 || data.Length < (int)0x2)
+                if (data[0] != 0x82 || data.Length < 0x2)
                 {
                     if (data.Length == 0x80 || data.Length == 0x100 || data.Length == 0x200)
                     {
-                        if (data[0] == (byte)0x80)
+                        if (data[0] == 0x80)
                         {
                             rt = (RETURN_CODE)((data[1] << 8) + (data[2]));
                         }

@@ -106,7 +106,7 @@ namespace SelnoLor
         {
             RETURN_CODE rtData=0;
             byte[] rx_message = new byte[128];
-            rx_message = Common.grsiP2Command(Convert.ToByte(Common.getByteArray(strCommand)[0]), Convert.ToByte(Common.getByteArray(strSubCommand)[0]));
+            rx_message = Common.grsiP2Command(Common.getByteArray(strCommand)[0], Common.getByteArray(strSubCommand)[0]);
             // A frame shorter than 5 bytes cannot hold a full header, so it is rejected before
             // sending.
             if (rx_message.Length <5)
@@ -742,7 +742,7 @@ namespace SelnoLor
             // A single 0xFF payload on the same Start Secure Task subcommand is what distinguishes
             // ending the task from starting it, which sends an empty payload.
             responseData = new byte[1];
-            responseData[0] = (byte)0xFF;
+            responseData[0] = 0xFF;
 
            
             RETURN_CODE rtnRet;
@@ -927,7 +927,7 @@ namespace SelnoLor
             IDTechComm.calcNextITP = SPIMFGDefs.ITP_MAC != 0;
             IDTechComm.calcNextNGA = calcNGAMAC;
             RETURN_CODE rtnRet = IDT_Device.SharedController.device_sendDataCommand_ext(hexCommand, calcNGAMAC,
-                ref result, Convert.ToInt32(timeout), calcResponse,"");
+                ref result, timeout, calcResponse,"");
             if (rtnRet != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
                 return rtnRet;
@@ -984,7 +984,7 @@ namespace SelnoLor
             if(device_type == IDT_DEVICE_Types.IDT_DEVICE_VANGUARD)
             {
                 rtnRet = IDT_Device.SharedController.device_sendDataCommand_ext(strCommand, calcNGAMAC, ref result,
-                                Convert.ToInt32(ch), calcResponse,"");
+                                ch, calcResponse,"");
             }
             else
             {
@@ -1036,7 +1036,7 @@ namespace SelnoLor
                 IDTechComm.calcNextITP = SPIMFGDefs.ITP_MAC != 0;
                 IDTechComm.calcNextNGA = calcNGAMAC;
                 rtnV = IDT_Device.SharedController.device_sendDataCommand_ext(strCommand, calcNGAMAC, ref result,
-                                        Convert.ToInt32(npTimeout), calcResponse,"");
+                                        npTimeout, calcResponse,"");
 
                 
                 if (rtnV != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
