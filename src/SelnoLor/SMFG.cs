@@ -23,7 +23,6 @@ namespace SelnoLor
         /// </summary>
         public static RETURN_CODE GetDeviceCert(ref byte[] certCSK, int timeout = 30000)
         {
-            byte[] response = new byte[2150];
             byte[] data = null;
             RETURN_CODE rt;
 
@@ -31,8 +30,6 @@ namespace SelnoLor
             {
                 rt = RETURN_CODE.FAIL_RC;
                 byte[] respDevice = new byte[50];
-                byte[] byteOutStringFromDevice = new byte[2048];
-                byte[] byteCommand = new byte[50];
                 RKIUtility.RKI rki = new RKIUtility.RKI();
                 string tmpStrCommmand = "";
                 string[] rki_params = new string[2];
@@ -91,7 +88,6 @@ namespace SelnoLor
             RETURN_CODE rt = RETURN_CODE.FAIL_RC;
             byte[] byteOutStringFromDevice = new byte[512];
             DEVICE_PROTOCOL_Types deviceType = IDT_Device.getProtocolType();
-            IDT_DEVICE_Types IDTType = IDT_Device.getDeviceType();
             int cmdSeqNum = 105;
             if (deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP5350)
             {
@@ -122,26 +118,19 @@ namespace SelnoLor
 
                         else if (rspLength > 1024) //8205 and 8200
                         {
-                            string s3 = Common.getHexStringFromBytes(byteOutStringFromDevice);
-                            int respLength = byteOutStringFromDevice.Length;
-
                             // CSK length is little-endian in bytes 2 and 3, with the data from
                             // byte 4. With lenCSK 528, the CEK header begins at offset 532.
                             certCSK = new byte[byteOutStringFromDevice[2] + byteOutStringFromDevice[3] * 256];
                             int lenCSK = certCSK.Length;
                             Array.Copy(byteOutStringFromDevice, 4, certCSK, 0, certCSK.Length);
-                            string hexTempCSK = Common.getHexStringFromBytes(certCSK);
 
                             int offsetToCEK = lenCSK + 4;
-                            if (respLength > offsetToCEK)
+                            if (rspLength > offsetToCEK)
                             {
-                                string signDatalength = byteOutStringFromDevice[offsetToCEK].ToString();
-                                string signDatalength1 = byteOutStringFromDevice[offsetToCEK + 1].ToString();
                                 // The CEK length is little-endian at offsetToCEK + 2 and + 3. The data
                                 // starts at offsetToCEK + 4.
                                 certCEK = new byte[byteOutStringFromDevice[offsetToCEK + 2] + byteOutStringFromDevice[offsetToCEK + 3] * 256];
                                 Array.Copy(byteOutStringFromDevice, offsetToCEK + 4, certCEK, 0, certCEK.Length);
-                                string hexTempCEK = Common.getHexStringFromBytes(certCEK);
                             }
                         }
                         break;
@@ -368,15 +357,13 @@ namespace SelnoLor
         }
         public static RETURN_CODE GetDeviceNonceSpectrumPro(string _serialnum, ref byte[] devicenonce)
         {
-            string s = "";
-            byte[] respDevice = new byte[50];
             byte[] data = null;
             int timeout = 3000;
             RETURN_CODE rt;
             if (IDT_Device.getProtocolType() == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP5350)
             {
                 byte[] serialnum = new byte[130];
-                s = Common.hexStringToString(_serialnum);
+                Common.hexStringToString(_serialnum);
                 serialnum = Common.getByteArray((StringHelper.ASCIItoHex("IDTG" + _serialnum)));
                 rt = IDT_Device.sharedController.device_getNonce(serialnum, ref devicenonce);
             }
@@ -405,8 +392,6 @@ namespace SelnoLor
         /// </summary>
         public static RETURN_CODE SMFG_GetDeviceNonceNGA(string _serialnum, ref byte[] devicenonce)
         {
-            byte[] respDevice = new byte[50];
-            byte[] signedRequest = new byte[50];
             byte[] data = new byte[50];
             Common.hexStringToString(_serialnum);
             data = Common.getByteArray(StringHelper.ASCIItoHex(("IDTG" + _serialnum)));
@@ -873,8 +858,6 @@ namespace SelnoLor
         /// </summary>
         public static RETURN_CODE MasterResetNGA(bool isTest, string serialnum, string fileContent, ref string dataTosign, ref string signdata, ref string strResponse)
         {
-            byte[] byteCommand;
-
             DEVICE_PROTOCOL_Types deviceType = IDT_Device.getProtocolType();
             IDTechSDK.IDT_DEVICE_Types IDTType = IDT_Device.getDeviceType();
             string commandstring = "1045";
@@ -918,7 +901,6 @@ namespace SelnoLor
 
                     string tmpStrCommmand = "";
                     bR = rki.createSignCommandStringWithSignData(rki_params, commandstring, "00", ref tmpStrCommmand, _signdata);
-                    byteCommand = Common.getByteArray(tmpStrCommmand);
                     byte[] byteCommand49 = new byte[30];
 
                     int timeout = IDTechSDK.constants.defaultTimeout;
@@ -1102,7 +1084,6 @@ namespace SelnoLor
 
                 rki.createSignCommandStringWithSignData(rki_params, "01", "3D", ref tmpStrCommmand, _signdata);
 
-                byte[] respDevice = new byte[50];
                 byte[] byteCommand49 = new byte[30];
                 byte[] byteCommand49IDTG = Common.getByteArray(tmpStrCommmand);
                 int timeout = 3000;
@@ -1259,7 +1240,6 @@ namespace SelnoLor
                 string tmpStrCommmand = "";
                 bR = rki.createSignCommandStringWithSignData(rki_params, "01", "35", ref tmpStrCommmand, signdata);
 
-                byte[] respDevice = new byte[50];
                 byte[] byteCommand49 = new byte[30];
                 byte[] byteCommand49IDTG = Common.getByteArray(tmpStrCommmand);
                 int timeout = 3000;
@@ -1328,7 +1308,6 @@ namespace SelnoLor
                 string tmpStrCommmand = "";
                 bR = rki.createSignCommandStringWithSignData(rki_params, "01", "35", ref tmpStrCommmand, signdata);
 
-                byte[] respDevice = new byte[50];
                 byte[] byteCommand49 = new byte[30];
                 byte[] byteCommand49IDTG = Common.getByteArray(tmpStrCommmand);
 
@@ -1397,11 +1376,7 @@ namespace SelnoLor
 
             if (pType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP5350)
             {
-                RKIUtility.RKI rki = new RKIUtility.RKI();
-                string[] rki_params = new string[1];
-                char[] byteCommand = null;
                 string cmd = "8100";
-                byte[] response = new byte[2150];
                 rt = IDTechSDK.IDTechComm.sendCommand(Common.getByteArray(cmd), ref data, true, timeout);
 
                 strResponse = "Get CA Certificate: " + cmd + "\r\n";
@@ -1435,11 +1410,7 @@ namespace SelnoLor
             DEVICE_PROTOCOL_Types pType = IDT_Device.getProtocolType();
             if (pType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP5350)
             {
-                RKIUtility.RKI rki = new RKIUtility.RKI();
-                string[] rki_params = new string[1];
-                char[] byteCommand = null;
                 string cmd = "8101";
-                byte[] response = new byte[2150];
                 rt = IDTechSDK.IDTechComm.sendCommand(Common.getByteArray(cmd), ref data, true, timeout);
 
                 strResponse = "Get Sub-CA Certificate: " + cmd + "\r\n";

@@ -79,7 +79,6 @@ namespace SelnoLor
             string commandStr = "";
 
             DEVICE_PROTOCOL_Types devProtocol = IDT_Device.getProtocolType();
-            IDT_DEVICE_Types device_type = IDT_Device.getDeviceType();
 
             rtnRet = RETURN_CODE.RETURN_CODE_DO_FAIL;
             if (devProtocol == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP3300)
@@ -207,7 +206,6 @@ namespace SelnoLor
             byte[] response = null;
             byte[] dataBytes = null ;
             byte[] CSK = new byte[] {};
-            byte[] CEK = new byte[] { };
             byte[] doneresponse = null;
             
             int timeout = 5634; 
@@ -271,8 +269,6 @@ namespace SelnoLor
         {
             byte[] response = null;
             byte[] dataBytes = null;
-            byte[] CSK = new byte[] { };
-            byte[] CEK = new byte[] { };
             byte[] doneresponse = null;
             int timeout = 5702;
             RETURN_CODE rtnRet;
@@ -316,21 +312,16 @@ namespace SelnoLor
                             int tmByteLen = certCSK.Length;
                             System.Array.Copy(dataBytes, 5, certCSK, 0, certCSK.Length);
 
-                            string strCSK = Common.getHexStringFromBytes(certCSK);
                             nLenFirst = tmByteLen + 5;
-                            string strCEKLenFirst = response[nLenFirst + 1].ToString();
-                            string strCEKLenSecend = response[nLenFirst + 2].ToString();
                             // The CEK length takes its high byte from nLenFirst and its low byte
-                            // from nLenFirst+3. The two bytes in between are only read into unused
-                            // strings. E.g. a 100-byte CSK puts nLenFirst at 105, and the CEK data
+                            // from nLenFirst+3; the two bytes in between are not read. E.g. a
+                            // 100-byte CSK puts nLenFirst at 105, and the CEK data
                             // starts at 109.
                             certCEK = new byte[response[nLenFirst + 3] + (response[nLenFirst] * 256)];
                             System.Array.Copy(dataBytes, nLenFirst + 4, certCEK, 0, certCEK.Length);
-                            string strCEK = Common.getHexStringFromBytes(certCEK);
                         }
                         else
                         {
-                            string responseCEK = Common.getHexStringFromBytes(response);
                             certCSK = new byte[response.Length];
                             certCSK = response;
                         }
@@ -365,8 +356,6 @@ namespace SelnoLor
         {
             byte[] response = null;
             byte[] dataBytes = null;
-            byte[] CSK = new byte[] { };
-            byte[] CEK = new byte[] { };
             byte[] doneresponse = null;
             RETURN_CODE rtnRet;
 
@@ -403,17 +392,12 @@ namespace SelnoLor
                             certCSK = new byte[response[4] + (response[3] * 256)];
                             int tmByteLen = certCSK.Length;
                             System.Array.Copy(dataBytes, 5, certCSK, 0, certCSK.Length);
-                            string strCSK = Common.getHexStringFromBytes(certCSK);
                             nLenFirst = tmByteLen + 5;
-                            string strCEKLenFirst = response[nLenFirst + 1].ToString();
-                            string strCEKLenSecend = response[nLenFirst + 2].ToString();
                             certCEK = new byte[response[nLenFirst + 3] + (response[nLenFirst] * 256)];
                             System.Array.Copy(dataBytes, nLenFirst + 4, certCEK, 0, certCEK.Length);
-                            string strCEK = Common.getHexStringFromBytes(certCEK);
                         }
                         else
                         {
-                            string responseCEK = Common.getHexStringFromBytes(response);
                             certCSK = new byte[response.Length];
                             certCSK = response;
                         }
@@ -445,8 +429,6 @@ namespace SelnoLor
         {
             byte[] response = null;
             byte[] dataBytes = null;
-            byte[] CSK = new byte[] { };
-            byte[] CEK = new byte[] { };
             byte[] doneresponse = null;
             RETURN_CODE rtnRet;
 
@@ -483,17 +465,12 @@ namespace SelnoLor
                             certCSK = new byte[response[4] + (response[3] * 256)];
                             int tmByteLen = certCSK.Length;
                             System.Array.Copy(dataBytes, 5, certCSK, 0, certCSK.Length);
-                            string strCSK = Common.getHexStringFromBytes(certCSK);
                             nLenFirst = tmByteLen + 5;
-                            string strCEKLenFirst = response[nLenFirst + 1].ToString();
-                            string strCEKLenSecend = response[nLenFirst + 2].ToString();
                             certCEK = new byte[response[nLenFirst + 3] + (response[nLenFirst] * 256)];
                             System.Array.Copy(dataBytes, nLenFirst + 4, certCEK, 0, certCEK.Length);
-                            string strCEK = Common.getHexStringFromBytes(certCEK);
                         }
                         else
                         {
-                            string responseCEK = Common.getHexStringFromBytes(response);
                             certCSK = new byte[response.Length];
                             certCSK = response;
                         }
@@ -526,7 +503,6 @@ namespace SelnoLor
         public static RETURN_CODE LoadCertificate(byte[] cert)
         {
             byte[] response = null;
-            byte[] rxBuf = null;
             
             int timeout = 6106;
             RETURN_CODE rtnRet;
@@ -546,7 +522,6 @@ namespace SelnoLor
         public static RETURN_CODE LoadCertificateWithTimeout(byte[] cert, int timeout = 3000)
         {
             byte[] response = null;
-            byte[] rxBuf = null;            
             RETURN_CODE rtnRet;
 
             if (IDT_Device.getProtocolType() == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP3300)
@@ -775,7 +750,6 @@ namespace SelnoLor
             if (IDT_Device.getProtocolType() == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP3300)
             {
                 byte[] rxBuf = new byte[64];
-                byte[] respBuf = new byte[128];
                  rtnRet = IDTechComm.sendCommand(Common.getByteArray(SPIMFGDefs.SPI_Command_SetSerialNumber + Common.stringToHexString(serialNum)), 
                                                                             ref rxBuf, false,2000, "");
                 
@@ -1020,15 +994,12 @@ namespace SelnoLor
             try
             {
                 byte[] result =new byte [128] ;
-                byte[] responseData =new byte [128] ;
-                responseData =new byte [128] ;
                 RKIUtility.RKI rki = new RKIUtility.RKI();
 
                 string commandString = "";
                 // The single field is an empty string, so the command carries no data.
                 string[] t = new string[] { commandString };
                 rki.createCommandString(t, SPIMFGDefs.ITP_Command_MAC, SPIMFGDefs.SPI_SubCommand_MFGActivateDeviceSecurity, ref strCommand);
-                responseData = Common.getByteArray(strCommand);
 
                 int  npTimeout = 5954; 
                 bool calcResponse = SPIMFGDefs.CALCULATE_MAC != 0;
@@ -1088,8 +1059,6 @@ namespace SelnoLor
             try
             {
                 byte[] result = new byte[128];
-                byte[] responseData = new byte[128]; 
-                responseData = new byte[128];            
                 string strCommand = "";
 
                 RKIUtility.RKI rki = new RKIUtility.RKI();
@@ -1134,7 +1103,6 @@ namespace SelnoLor
 
                int CSK_Len_FirstByte = 5;
                int CEK_Len_FisrtByte = 5;
-               byte[] dataBytes=new byte [128] ;
 
                // The CSK length here is low byte first (result[5] low, result[6] high), and the
                // data starts at offset 8.
@@ -1148,17 +1116,13 @@ namespace SelnoLor
                
                 Array.Copy(result, 8, certCSK, 0, certCSK.Length);
 
-               string responseValue = Common.getHexStringFromBytes(certCSK);
                CEK_Len_FisrtByte = CSK_Len_FirstByte + 5;
                 // The CEK is parsed only when the buffer extends past its header. Its length is
                 // result[pos+2] + result[pos]*256, with the data at pos+4.
                 if (result.Length > (CEK_Len_FisrtByte + 3))
                 {
-                    string strCEKL1 = result[CEK_Len_FisrtByte + 1].ToString();
-                    string strCEKL2 = result[CEK_Len_FisrtByte + 2].ToString();
                     certCEK = new byte[result[CEK_Len_FisrtByte + 2] + result[CEK_Len_FisrtByte] * 256];
                     Array.Copy(result, CEK_Len_FisrtByte + 4, certCEK, 0, certCEK.Length);
-                    string strCertCEK = Common.getHexStringFromBytes(certCEK);
                   }
                 // strResponse ends as the success marker whenever no exception occurs, regardless
                 // of rtnV.
