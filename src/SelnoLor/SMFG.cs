@@ -414,7 +414,7 @@ namespace SelnoLor
             RETURN_CODE rt;
             DEVICE_PROTOCOL_Types deviceType = IDT_Device.getProtocolType();
 
-            if (deviceType == 0 || deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP5350)
+            if (deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_UNKNOWN || deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP5350)
             {
                 rt = RETURN_CODE.FAIL_RC;
             }
@@ -492,7 +492,7 @@ namespace SelnoLor
 
             DEVICE_PROTOCOL_Types deviceType = IDT_Device.getProtocolType();
             IDT_DEVICE_Types IDTType = IDT_Device.getDeviceType();
-            if (deviceType == 0 || deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP5350)
+            if (deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_UNKNOWN || deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP5350)
             {
                 rt = RETURN_CODE.FAIL_RC;
             }
@@ -572,7 +572,7 @@ namespace SelnoLor
                 return rt;
             }
             DEVICE_PROTOCOL_Types deviceType = IDT_Device.getProtocolType();
-            if (deviceType == 0 || deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP5350)
+            if (deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_UNKNOWN || deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP5350)
             {
                 rt = RETURN_CODE.FAIL_RC;
             }
@@ -996,13 +996,13 @@ namespace SelnoLor
         }
 
         /// <summary>
-        /// Runs on every protocol except protocol value 0 and VP5350.
+        /// Runs on every protocol except an unknown protocol and VP5350.
         /// </summary>
         public static RETURN_CODE DeleteCertNonce(string serialnum, string fileContent, ref string dataTosign, ref string signdata, ref string strResponse)
         {
             RETURN_CODE rt;
             DEVICE_PROTOCOL_Types deviceType = IDT_Device.getProtocolType();
-            if (deviceType == 0 || deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP5350)
+            if (deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_UNKNOWN || deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP5350)
             {
                 rt = RETURN_CODE.FAIL_RC;
             }
@@ -1130,7 +1130,7 @@ namespace SelnoLor
         {
             RETURN_CODE rt;
             DEVICE_PROTOCOL_Types deviceType = IDT_Device.getProtocolType();
-            if (deviceType == 0 || deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP5350)
+            if (deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_UNKNOWN || deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP5350)
             {
                 rt = RETURN_CODE.FAIL_RC;
             }
@@ -1149,7 +1149,7 @@ namespace SelnoLor
         {
             RETURN_CODE rt;
             DEVICE_PROTOCOL_Types deviceType = IDT_Device.getProtocolType();
-            if (deviceType == 0 || deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP5350)
+            if (deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_UNKNOWN || deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP5350)
             {
                 rt = RETURN_CODE.FAIL_RC;
             }
@@ -1169,7 +1169,7 @@ namespace SelnoLor
         {
             RETURN_CODE rt;
             DEVICE_PROTOCOL_Types deviceType = IDT_Device.getProtocolType();
-            if (deviceType == 0 || deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP5350)
+            if (deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_UNKNOWN || deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP5350)
             {
                 rt = RETURN_CODE.FAIL_RC;
             }
@@ -1185,14 +1185,14 @@ namespace SelnoLor
             return rt;
         }
         /// <summary>
-        /// Refuses protocol value 0 and VP3300. SMFG_SendCommandTimestamp itself then refuses every
+        /// Refuses an unknown protocol and VP3300. SMFG_SendCommandTimestamp itself then refuses every
         /// protocol except VP5350, so in effect only VP5350 proceeds.
         /// </summary>
         public static RETURN_CODE SetWhiteListTimeStamp(string serialnum, string fileContent, ref string dataTosign, ref string signdata, ref string strResponse)
         {
             RETURN_CODE rt;
             DEVICE_PROTOCOL_Types deviceType = IDT_Device.getProtocolType();
-            if (deviceType == 0 || deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP3300)
+            if (deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_UNKNOWN || deviceType == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VP3300)
             {
                 rt = RETURN_CODE.FAIL_RC;
             }
