@@ -1062,12 +1062,12 @@ namespace SelnoLor
 
                 bool bR = rki.createSignCommandString(rki_params, "01", "3D", ref dataTosign);
 
-                string cmdnonce = StringHelper.ASCIItoHex(serialnum);
+                string serialnum0 = StringHelper.ASCIItoHex(serialnum);
 
 
                 // Signed data is the nonce, then the serial as ASCII hex, then the rki command
                 // string, all in upper case. fileContent is not used on this path.
-                dataTosign = (nonce1 + cmdnonce + dataTosign);
+                dataTosign = (nonce1 + serialnum0 + dataTosign);
                 dataTosign = dataTosign.ToUpper();
                 byte[] byteCommand49SignData = Common.getByteArray(dataTosign);
 

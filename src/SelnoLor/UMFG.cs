@@ -104,11 +104,11 @@ namespace SelnoLor
         public static RETURN_CODE SendCommand_SecureKey(string strCommand,string strSubCommand,ref byte[] data,int timeout)
         {
             RETURN_CODE rtData=0;
-            byte[] rx_message = new byte[128];
-            rx_message = Common.grsiP2Command(Common.getByteArray(strCommand)[0], Common.getByteArray(strSubCommand)[0]);
+            byte[] tx_message = new byte[128];
+            tx_message = Common.grsiP2Command(Common.getByteArray(strCommand)[0], Common.getByteArray(strSubCommand)[0]);
             // A frame shorter than 5 bytes cannot hold a full header, so it is rejected before
             // sending.
-            if (rx_message.Length <5)
+            if (tx_message.Length <5)
             {
                 return RETURN_CODE.RETURN_CODE_DO_FAIL;
             }
@@ -116,11 +116,11 @@ namespace SelnoLor
 
             if (timeout > 0)
             {
-                rtData = IDTechComm.sendCommand(rx_message, ref data, IDT_Device.NGA_getCalcNextMACSetting(), timeout, "");
+                rtData = IDTechComm.sendCommand(tx_message, ref data, IDT_Device.NGA_getCalcNextMACSetting(), timeout, "");
             }
             else
             {
-                rtData = IDTechComm.sendCommand(rx_message, ref data, IDT_Device.NGA_getCalcNextMACSetting(), "");
+                rtData = IDTechComm.sendCommand(tx_message, ref data, IDT_Device.NGA_getCalcNextMACSetting(), "");
             }
             return rtData;
         }
@@ -559,10 +559,10 @@ namespace SelnoLor
 
                 RKIUtility.RKI rki = new RKIUtility.RKI();
                 string commandString = "";
-                string[] t = new string[] { };
+                string[] rki_params = new string[] { };
                 // The RKI helper turns the command and subcommand, with no data fields, into one
                 // hex command string. Its bool result is not checked.
-                bool rki_RV = rki.createCommandString(t, strCommand, SPIMFGDefs.NGA_sSubCommand, ref commandString);
+                bool rki_RV = rki.createCommandString(rki_params, strCommand, SPIMFGDefs.NGA_sSubCommand, ref commandString);
 
                 rtnRet = IDTechComm.sendCommand(Common.getByteArray(commandString), ref result, IDT_Device.NGA_getCalcNextMACSetting(), _timeout, "");
                 if (rtnRet != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
@@ -617,8 +617,8 @@ namespace SelnoLor
 
                 RKIUtility.RKI rki = new RKIUtility.RKI();
                 string commandString = "";
-                string[] t = new string[] { };
-                bool rki_RV = rki.createCommandString(t, strCommand, SPIMFGDefs.NGA_sSubCommand, ref commandString);
+                string[] rki_params = new string[] { };
+                bool rki_RV = rki.createCommandString(rki_params, strCommand, SPIMFGDefs.NGA_sSubCommand, ref commandString);
 
                 rtnRet = IDTechComm.sendCommand(Common.getByteArray(commandString), ref result, IDT_Device.NGA_getCalcNextMACSetting(), _timeout, "");
                 if (rtnRet != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
@@ -682,7 +682,7 @@ namespace SelnoLor
         public static RETURN_CODE StartSecureTask(ref string strResponse)
         {
             byte[] response = new byte[] {} ;
-            byte[] responseData = new byte[] { };
+            byte[] commandData = new byte[] { };
 
             RETURN_CODE rtnRet;
 
@@ -695,7 +695,7 @@ namespace SelnoLor
                 {
 
                     rtnRet = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray(SPIMFGDefs.SPI_Command_MFG_CMD3)[0],
-                          Common.getByteArray(SPIMFGDefs.SPI_SubCommand_MFGStartSecureTask)[0], responseData, ref response, 0, false, "");
+                          Common.getByteArray(SPIMFGDefs.SPI_SubCommand_MFGStartSecureTask)[0], commandData, ref response, 0, false, "");
                 }
                 else
                 {
@@ -713,11 +713,11 @@ namespace SelnoLor
         public static RETURN_CODE EndSecureTask(ref string strResponse)
         {
             byte[] response = new byte[] { };
-            byte[] responseData;
+            byte[] commandData;
             // A single 0xFF payload on the same Start Secure Task subcommand is what distinguishes
             // ending the task from starting it, which sends an empty payload.
-            responseData = new byte[1];
-            responseData[0] = 0xFF;
+            commandData = new byte[1];
+            commandData[0] = 0xFF;
 
            
             RETURN_CODE rtnRet;
@@ -728,7 +728,7 @@ namespace SelnoLor
                 devProtocol == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VPMC)
             {
                 rtnRet = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray(SPIMFGDefs.SPI_Command_MFG_CMD3)[0],
-                      Common.getByteArray(SPIMFGDefs.SPI_SubCommand_MFGStartSecureTask)[0], responseData, ref response, 0, false,"");
+                      Common.getByteArray(SPIMFGDefs.SPI_SubCommand_MFGStartSecureTask)[0], commandData, ref response, 0, false,"");
             }
             else
             {
@@ -923,13 +923,13 @@ namespace SelnoLor
         public static RETURN_CODE UMFG_DeviceResetNGA(ref string strResponse, ref string strCommand)
         {
             byte[]  result =new byte [128] ;
-            byte[] responseData = new byte[128];
+            byte[] commandData = new byte[128];
             
             DateTime d = DateTime.UtcNow;
             IDT_DEVICE_Types device_type = IDT_Device.getDeviceType();
             int nTimeOut = 5942;
             string strSPICommand = SPIMFGDefs.NGA_sCommand_V;
-            int ch = 5946;
+            int nSPIResetTime = 5946;
             if (device_type == IDT_DEVICE_Types.IDT_DEVICE_VANGUARD)
             {
                 strSPICommand = SPIMFGDefs.ITP_Command_Management;
@@ -943,9 +943,9 @@ namespace SelnoLor
             // Only the yyMMddHHmm part of the timestamp is appended: Substring(2, 10) drops the
             // century digits, e.g. 202401311530 becomes 2401311530.
             strCommand = strSPICommand + SPIMFGDefs.NGA_sSubCommandResetDevice + "010501020201999191" + displayDate.Substring(2, 10);
-             responseData = Common.getByteArray(strCommand);
-            // The value of ch is used as the send timeout and reported in the strResponse text.
-            strResponse="SPIResetTime = " + ch.ToString();
+             commandData = Common.getByteArray(strCommand);
+            // nSPIResetTime is used as the send timeout and reported in the strResponse text.
+            strResponse="SPIResetTime = " + nSPIResetTime.ToString();
 
             bool calcResponse = SPIMFGDefs.CALCULATE_MAC != 0;
             bool calcNGAMAC = SPIMFGDefs.NGA_MAC != 0;
@@ -958,12 +958,12 @@ namespace SelnoLor
             if(device_type == IDT_DEVICE_Types.IDT_DEVICE_VANGUARD)
             {
                 rtnRet = IDT_Device.SharedController.device_sendDataCommand_ext(strCommand, calcNGAMAC, ref result,
-                                ch, calcResponse,"");
+                                nSPIResetTime, calcResponse,"");
             }
             else
             {
-                rtnRet = IDTechComm.sendCommand(responseData, ref result, IDT_Device.NGA_getCalcNextMACSetting(),
-                    ch, "");
+                rtnRet = IDTechComm.sendCommand(commandData, ref result, IDT_Device.NGA_getCalcNextMACSetting(),
+                    nSPIResetTime, "");
             }
             if (rtnRet != RETURN_CODE.RETURN_CODE_DO_SUCCESS)
             {
@@ -998,8 +998,8 @@ namespace SelnoLor
 
                 string commandString = "";
                 // The single field is an empty string, so the command carries no data.
-                string[] t = new string[] { commandString };
-                rki.createCommandString(t, SPIMFGDefs.ITP_Command_MAC, SPIMFGDefs.SPI_SubCommand_MFGActivateDeviceSecurity, ref strCommand);
+                string[] rki_params = new string[] { commandString };
+                rki.createCommandString(rki_params, SPIMFGDefs.ITP_Command_MAC, SPIMFGDefs.SPI_SubCommand_MFGActivateDeviceSecurity, ref strCommand);
 
                 int  npTimeout = 5954; 
                 bool calcResponse = SPIMFGDefs.CALCULATE_MAC != 0;
@@ -1068,8 +1068,8 @@ namespace SelnoLor
                                                                     IDT_Device.NGA_getCalcNextMACSetting(), timeout, "");
 
                 string commandString = "";
-                string[] t = new string[] { commandString };
-                bool rki_RV = rki.createCommandString(t, SPIMFGDefs.NGA_sCommand_V, SPIMFGDefs.SPI_SubCommand_MFGActivateDeviceSecurity, ref strCommand);
+                string[] rki_params = new string[] { commandString };
+                bool rki_RV = rki.createCommandString(rki_params, SPIMFGDefs.NGA_sCommand_V, SPIMFGDefs.SPI_SubCommand_MFGActivateDeviceSecurity, ref strCommand);
                 rtnV = IDTechComm.sendCommand(Common.getByteArray(strCommand), ref result, IDT_Device.NGA_getCalcNextMACSetting(), timeout, "");
 
                 strResponse = Common.getHexStringFromBytes(result).ToUpper();
