@@ -353,7 +353,7 @@ namespace Tests
         [Fact]
         public void Commands_RefuseTheReadersTheyDoNotServe()
         {
-            byte[] cert = null, nonce = null;
+            byte[] cert = null;
             string[] crl = { "", "", "", "", "", "AA" };
             RETURN_CODE fail = RETURN_CODE.FAIL_RC;
             refused(P.DEVICE_PROTOCOL_NGA, fail, () => SMFG.SMFG_SetCRL(crl, ref strResponse));
