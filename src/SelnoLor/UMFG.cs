@@ -43,7 +43,7 @@ namespace SelnoLor
         public static  RETURN_CODE DeviceReset(byte[] data)
         {
             byte[] response = null ;
-            byte[] rxBuf = null;
+            byte[] commandData = null;
             int timeout =5458;
             RETURN_CODE rtnRet;
             string rspRet = "";
@@ -61,7 +61,7 @@ namespace SelnoLor
             else
             {
                 rtnRet = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray(SPIMFGDefs.ITP_Command_Management)[0],
-                      Common.getByteArray(MPISecurityDefs.ITP_SubCommand_ResetDevice)[0], rxBuf, ref response, timeout, MPISecurityDefs.CALCULATE_MAC != 0,"");
+                      Common.getByteArray(MPISecurityDefs.ITP_SubCommand_ResetDevice)[0], commandData, ref response, timeout, MPISecurityDefs.CALCULATE_MAC != 0,"");
             }
             return rtnRet;
 
@@ -73,7 +73,7 @@ namespace SelnoLor
         public static RETURN_CODE DeviceResetWithTimeout(byte[] data,int timeout=5000)
         {
             byte[] response = null;
-            byte[] rxBuf = null;
+            byte[] commandData = null;
             RETURN_CODE rtnRet;
             string rspRet = "";
             string commandStr = "";
@@ -89,7 +89,7 @@ namespace SelnoLor
             else
             {
                 rtnRet = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray(SPIMFGDefs.ITP_Command_Management)[0],
-                      Common.getByteArray(MPISecurityDefs.ITP_SubCommand_ResetDevice)[0], rxBuf, ref response, timeout, MPISecurityDefs.CALCULATE_MAC != 0, "");
+                      Common.getByteArray(MPISecurityDefs.ITP_SubCommand_ResetDevice)[0], commandData, ref response, timeout, MPISecurityDefs.CALCULATE_MAC != 0, "");
             }
             return rtnRet;
 
@@ -131,7 +131,7 @@ namespace SelnoLor
         public static RETURN_CODE UMFG_DeviceReset(byte[] _devicenonce)
         {
             byte[] response = null;
-            byte[] rxBuf = null;
+            byte[] commandData = null;
             int timeout = 5546;
             RETURN_CODE rtnRet;
             string rspRet = "";
@@ -146,7 +146,7 @@ namespace SelnoLor
             else
             {
                 rtnRet = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray(SPIMFGDefs.ITP_Command_Management)[0],
-                      Common.getByteArray(MPISecurityDefs.ITP_SubCommand_ResetDevice)[0], rxBuf, ref response, timeout, MPISecurityDefs.CALCULATE_MAC != 0,"");
+                      Common.getByteArray(MPISecurityDefs.ITP_SubCommand_ResetDevice)[0], commandData, ref response, timeout, MPISecurityDefs.CALCULATE_MAC != 0,"");
             }
             return rtnRet;
         }
@@ -206,7 +206,7 @@ namespace SelnoLor
             byte[] response = null;
             byte[] dataBytes = null ;
             byte[] CSK = new byte[] {};
-            byte[] doneresponse = null;
+            byte[] commandData = null;
             
             int timeout = 5634; 
             RETURN_CODE rtnRet;
@@ -217,7 +217,7 @@ namespace SelnoLor
                 devProtocol == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VPMC)
             {
                 rtnRet = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray(SPIMFGDefs.SPI_Command_MFG_CMD3)[0],
-                  Common.getByteArray(SPIMFGDefs.ITP_SubCommand_MfgActivateDevicdeSecurity)[0], doneresponse, ref response, timeout, false,"");
+                  Common.getByteArray(SPIMFGDefs.ITP_SubCommand_MfgActivateDevicdeSecurity)[0], commandData, ref response, timeout, false,"");
                 // A null response returns the result of the send as it stands, which may be
                 // DO_SUCCESS with no certificate produced.
                 if (response == null)
@@ -269,7 +269,7 @@ namespace SelnoLor
         {
             byte[] response = null;
             byte[] dataBytes = null;
-            byte[] doneresponse = null;
+            byte[] commandData = null;
             int timeout = 5702;
             RETURN_CODE rtnRet;
 
@@ -279,7 +279,7 @@ namespace SelnoLor
                 devProtocol == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VPMC)
             {
                 rtnRet = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray(SPIMFGDefs.SPI_Command_MFG_CMD3)[0],
-                  Common.getByteArray(SPIMFGDefs.ITP_SubCommand_MfgActivateDevicdeSecurity)[0], doneresponse, ref response, timeout, false,"");
+                  Common.getByteArray(SPIMFGDefs.ITP_SubCommand_MfgActivateDevicdeSecurity)[0], commandData, ref response, timeout, false,"");
                 dataBytes = response;
                 // Unlike ActivateDeviceSecurity, a null response here always maps to DO_FAIL, even
                 // when the send reported success.
@@ -356,7 +356,7 @@ namespace SelnoLor
         {
             byte[] response = null;
             byte[] dataBytes = null;
-            byte[] doneresponse = null;
+            byte[] commandData = null;
             RETURN_CODE rtnRet;
 
             DEVICE_PROTOCOL_Types devProtocol = IDT_Device.getProtocolType();
@@ -367,7 +367,7 @@ namespace SelnoLor
                 devProtocol == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VPMC)
             {
                 rtnRet = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray(SPIMFGDefs.SPI_Command_MFG_CMD3)[0],
-                  Common.getByteArray(SPIMFGDefs.ITP_SubCommand_MfgActivateDevicdeSecurity)[0], doneresponse, ref response, timeout, false,"");
+                  Common.getByteArray(SPIMFGDefs.ITP_SubCommand_MfgActivateDevicdeSecurity)[0], commandData, ref response, timeout, false,"");
                 if (response == null)
                 {
                     return rtnRet;
@@ -429,7 +429,7 @@ namespace SelnoLor
         {
             byte[] response = null;
             byte[] dataBytes = null;
-            byte[] doneresponse = null;
+            byte[] commandData = null;
             RETURN_CODE rtnRet;
 
             DEVICE_PROTOCOL_Types devProtocol = IDT_Device.getProtocolType();
@@ -440,7 +440,7 @@ namespace SelnoLor
                 devProtocol == DEVICE_PROTOCOL_Types.DEVICE_PROTOCOL_VPMC)
             {
                 rtnRet = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray(SPIMFGDefs.SPI_Command_MFG_CMD3)[0],
-                  Common.getByteArray(SPIMFGDefs.ITP_SubCommand_MfgActivateDevicdeSecurity)[0], doneresponse, ref response, _timeout, false,"");
+                  Common.getByteArray(SPIMFGDefs.ITP_SubCommand_MfgActivateDevicdeSecurity)[0], commandData, ref response, _timeout, false,"");
                 if (response == null)
                 {
                     return rtnRet;
@@ -544,7 +544,7 @@ namespace SelnoLor
             byte[] response=null;
             byte[] result = new byte[128];
 
-            byte[] rxBuf = null;
+            byte[] commandData = null;
             
             DEVICE_PROTOCOL_Types devProtocol = IDT_Device.getProtocolType();
             RETURN_CODE rtnRet = RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -588,7 +588,7 @@ namespace SelnoLor
             else
             {
                 rtnRet = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray(SPIMFGDefs.SPI_Command_MFG_CMD3)[0],
-                      Common.getByteArray(SPIMFGDefs.SPI_SubCommand_MFGValidateCertTree)[0], rxBuf, ref response, _timeout, false,"");
+                      Common.getByteArray(SPIMFGDefs.SPI_SubCommand_MFGValidateCertTree)[0], commandData, ref response, _timeout, false,"");
             }
 
 
@@ -602,7 +602,7 @@ namespace SelnoLor
             byte[] response = null;
             byte[] result = new byte[128];
 
-            byte[] rxBuf = null;
+            byte[] commandData = null;
 
             DEVICE_PROTOCOL_Types devProtocol = IDT_Device.getProtocolType();
             RETURN_CODE rtnRet = RETURN_CODE.RETURN_CODE_DO_FAIL;
@@ -641,7 +641,7 @@ namespace SelnoLor
             else
             {
                 rtnRet = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray(SPIMFGDefs.SPI_Command_MFG_CMD3)[0],
-                      Common.getByteArray(SPIMFGDefs.SPI_SubCommand_MFGValidateCertTree)[0], rxBuf, ref response, _timeout, false, "");
+                      Common.getByteArray(SPIMFGDefs.SPI_SubCommand_MFGValidateCertTree)[0], commandData, ref response, _timeout, false, "");
             }
 
 
@@ -655,7 +655,7 @@ namespace SelnoLor
         public static RETURN_CODE ActivateLock()
         {
             byte[] response = null;
-            byte[] rxBuf = null;
+            byte[] commandData = null;
             
 
             int timeout = 6334; 
@@ -668,7 +668,7 @@ namespace SelnoLor
             {
                 timeout = 6358;
                 rtnRet = IDT_Device.SharedController.device_sendVivoCommandP2_ext(Common.getByteArray(SPIMFGDefs.SPI_Command_MFG_CMD3)[0],
-                      Common.getByteArray(SPIMFGDefs.SPI_SubCommand_MFGActivateLock)[0], rxBuf, ref response, timeout, false,"");
+                      Common.getByteArray(SPIMFGDefs.SPI_SubCommand_MFGActivateLock)[0], commandData, ref response, timeout, false,"");
             }
 
 
